@@ -34,15 +34,11 @@ public class SharepointInformation
         string xml = "<Lists>";
         foreach (XmlNode ln in nodes)
         {
-            // Titles are concatenated into attribute text without escaping, so a title containing
-            // an apostrophe or ampersand makes LoadXml throw.
-            xml += "<Picutres Title='" + ln.Attributes["Title"].Value + "' ID='" + ln.Attributes["ID"].Value + "' />";
+            xml += "<Picutres Title='" + System.Security.SecurityElement.Escape(ln.Attributes["Title"].Value) + "' ID='" + ln.Attributes["ID"].Value + "' />";
 
         }
         xml += "</Lists>";
 
-        // Blocks until a line is read from the console.
-        Console.ReadLine();
         XmlDocument returnresults = new XmlDocument();
         returnresults.LoadXml(xml);
         return returnresults;
@@ -301,7 +297,7 @@ public class SharepointInformation
     public static string GetPictureUrl(SPListItem listItem, ImageSize imageSize)
     {
         StringBuilder builder = new StringBuilder();
-        builder.Append(SPEncode.UrlEncodeAsUrl(listItem.ParentList.ParentWebUrl));
+        builder.Append(SPEncode.UrlEncodeAsUrl(listItem.ParentList.ParentWebUrl.TrimEnd('/')));
         builder.Append('/');
         builder.Append(SPEncode.UrlEncodeAsUrl(listItem.ParentList.RootFolder.Url));
         builder.Append('/');

@@ -242,7 +242,7 @@ namespace ImageEnhancer
                                 "",
                                 filename,
                                 SPContext.Current.Web);
-                            httppath = SPContext.Current.Web.Lists[names[Field.Title]].ParentWebUrl.ToString() + "/" +
+                            httppath = SPContext.Current.Web.Lists[names[Field.Title]].ParentWebUrl.ToString().TrimEnd('/') + "/" +
                                        SPContext.Current.Web.Lists[names[Field.Title]].RootFolder.Url +
                                        "/";
                         }
