@@ -80,6 +80,7 @@ namespace SharePointHost
                     control.Focus();
                 inputs.Add(new KeyValuePair<SPField, Control>(field, input));
             }
+            // Read anew: a field's rendering control may have turned the list's attachments off.
             if (SPContext.Current.List.EnableAttachments)
             {
                 form.Controls.Add(new LiteralControl("<p>Attachment "));
