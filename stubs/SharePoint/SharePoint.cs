@@ -162,11 +162,12 @@ namespace Microsoft.SharePoint
         // Each field is made as the class that a deployed fldtypes file registers for its type, else as text.
         public IEnumerator GetEnumerator()
         {
+            Dictionary<string, string> classes = Store.Deployed("XML", "fldtypes_*.xml", "//Field[@Name='FieldTypeClass']")
+                .ToDictionary(c => c.SelectSingleNode("../Field[@Name='TypeName']").InnerText, c => c.InnerText);
             foreach (XmlElement field in List.El.SelectNodes("Fields/Field"))
             {
-                XmlElement type = Store.Deployed("XML", "fldtypes_*.xml", "//FieldType[Field[@Name='TypeName']='" + field.GetAttribute("Type") + "']/Field[@Name='FieldTypeClass']").FirstOrDefault();
                 string name = field.GetAttribute("Name");
-                yield return type == null ? new SPFieldText(this, name) : (SPField)Activator.CreateInstance(Type.GetType(type.InnerText, true), this, name);
+                yield return classes.TryGetValue(field.GetAttribute("Type"), out string type) ? (SPField)Activator.CreateInstance(Type.GetType(type, true), this, name) : new SPFieldText(this, name);
             }
         }
 
