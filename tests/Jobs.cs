@@ -149,6 +149,19 @@ public class Jobs
     }
 
     [Fact]
+    public void ImageThatCannotBeStoredLeavesNoValue()
+    {
+        foreach (var (library, file) in new[] { ("Old Photos", Png()), ("Pictures", new byte[] { 1, 2, 3 }) })
+        {
+            SharepointInformation.ListChangeProperty(Url, Products, "ImageEnhancerCustomField", "CustomImageStorage", library);
+            string url = "/_layouts/listform.aspx?List=" + Products;
+            Get(url);
+            Post(url, ("Title", "Cat"), ("Product_x0020_Image$flUpload", file), ("save", "Save"));
+        }
+        Assert.Equal(new[] { "", "" }, List(Products).SelectNodes("Item/@Product_x0020_Image").Cast<XmlNode>().Select(a => a.Value));
+    }
+
+    [Fact]
     public void EditFormShowsTheThumbnailKeepsTheValueOnSaveAndDeleteEmptiesIt()
     {
         string url = SaveCat();

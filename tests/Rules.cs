@@ -16,7 +16,7 @@ public class Rules : IDisposable
     public Rules()
     {
         Environment.SetEnvironmentVariable("SP_SITE", Folder);
-        File.WriteAllText(Path.Combine(Folder, "store.xml"), "<Web><List ID='" + ListId + "' Title='Products' ServerTemplate='100' RootFolder='Lists/Products'><Fields>" +
+        File.WriteAllText(Path.Combine(Folder, "store.xml"), "<Web><List ID='" + ListId + "' Title='Products' ServerTemplate='100' RootFolder='Lists/Products' EnableAttachments='TRUE'><Fields>" +
             "<Field Type='Text' Name='Title' DisplayName='Title' /><Field Type='ImageEnhancerCustomField' Name='Product_x0020_Image' DisplayName='Product Image' />" +
             "<Field Type='ImageEnhancerCustomField' Name='Back' DisplayName='Back' /></Fields></List></Web>");
     }
@@ -39,6 +39,13 @@ public class Rules : IDisposable
         NameValueCollection byId = SharepointInformation.QueryCustType(Url, new Guid(ListId), "CustomImageStorage");
         Assert.Equal(new[] { "0", "NODES", "Product_x0020_Image", "Back" }, byId.AllKeys);
         Assert.Equal("Pictures", byId["Product_x0020_Image"]);
+    }
+
+    [Fact]
+    public void ImageColumnAddedWithoutARequestTurnsItsListsAttachmentsOff()
+    {
+        new ImageEnhancer.ImageEnhancerCustomField(new SPSite(Url).OpenWeb().Lists["Products"].Fields, "Back").OnAdded(SPAddFieldOptions.Default);
+        Assert.False(new SPSite(Url).OpenWeb().Lists["Products"].EnableAttachments);
     }
 
     [Fact]

@@ -18,6 +18,8 @@ namespace HandleAddItemsWarning
         public event EventHandler ItemAddingFire;
         public delegate void OwnerChangedEventHandler(string newOwner);
         public event OwnerChangedEventHandler OwnerChanged;
+        // The request's context reaches a receiver's constructor only, not its event methods.
+        private readonly HttpContext currentContext = HttpContext.Current;
         /// <summary>
         /// Fired after an item is updated.
         /// </summary>
@@ -95,7 +97,7 @@ namespace HandleAddItemsWarning
             // Redirect sends the user to listedit.aspx resolved under the layouts folder;
             // UseSource lets a Source value in the request take precedence over that page, and
             // CheckUrl has the target URL checked before the redirect.
-            SPUtility.Redirect("listedit.aspx", SPRedirectFlags.UseSource | SPRedirectFlags.RelativeToLayoutsPage | SPRedirectFlags.CheckUrl, HttpContext.Current); 
+            SPUtility.Redirect("listedit.aspx", SPRedirectFlags.UseSource | SPRedirectFlags.RelativeToLayoutsPage | SPRedirectFlags.CheckUrl, currentContext); 
 
             // SPSite and SPWeb opened here hold unmanaged resources, so the using blocks dispose
             // them when this method leaves, including on an exception.

@@ -61,7 +61,7 @@ public class SharepointInformation
     /// <summary>
     /// Writes PictureLibrarytoAim into the named attribute of the schema of every field on the list
     /// whose runtime type name equals CustomFieldName. The attribute is created when it is missing.
-    /// Schema errors are swallowed.
+    /// Schema errors reach the caller.
     /// </summary>
     public static void ListChangeProperty(string SiteUrl, string CurrentListId, string CustomFieldName, string AttributeName, string PictureLibrarytoAim)
     {
@@ -103,6 +103,7 @@ public class SharepointInformation
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
             }
         }
@@ -268,28 +269,28 @@ public class SharepointInformation
                 // Send the image to the webservice for upload
                 try
                 {
-                    // Upload errors are swallowed and the thumbnail is still computed. The last
-                    // item in the library is taken to be the new upload.
+                    // Upload errors reach the caller. The last item in the library is taken to be
+                    // the new upload.
                     YResult = imagingService.Upload(picturelibrary, folder, content, filename, true);
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
 
                 // Get the thumbnail for displaying the resulting image
                 thumbnail = GetPictureUrl(web.Lists[picturelibrary].Items[web.Lists[picturelibrary].Items.Count - 1], ImageSize.Thumbnail);
                 // The imaging service names thumbnails "<name>_<ext>.jpg" in the "_t" folder. For
-                // example, "cat.png" becomes "_t/cat_png.jpg". Every dot is replaced, so "a.b.png"
-                // gives "a_b_png.jpg".
-                filename = filename.Replace('.', '_');
+                // example, "cat.png" becomes "_t/cat_png.jpg", and "a.b.png" gives "a.b_png.jpg".
+                filename = Path.GetFileNameWithoutExtension(filename) + Path.GetExtension(filename).Replace('.', '_');
                 thumbnail = thumbnail.Substring(0, thumbnail.LastIndexOf("/") + 1);
-                thumbnail += filename + ".jpg";
+                thumbnail += SPEncode.UrlEncodeAsUrl(filename) + ".jpg";
             }
         }
         catch (Exception exc)
         {
             // Substring(0, 20) throws if the exception text is shorter than 20 characters.
-            return "You dont have permissions to open/modify that picture, pick one with permissions" + exc.ToString().Substring(0, 20);
+            throw new Exception("You dont have permissions to open/modify that picture, pick one with permissions" + exc.ToString().Substring(0, 20), exc);
         }
         return thumbnail;
     }

@@ -135,7 +135,14 @@ namespace SharePointHost
             var properties = new SPItemEventProperties { WebUrl = SPContext.Current.Web.Url };
             string template = SPContext.Current.List.El.GetAttribute("ServerTemplate");
             foreach (XmlElement receiver in Store.Deployed("FEATURES", "Elements.xml", "//Receivers[@ListTemplateId='" + template + "']/Receiver[Type='" + type + "']"))
-                call((SPItemEventReceiver)Global.Create(receiver["Class"].InnerText, receiver["Assembly"].InnerText), properties);
+            {
+                // As on the real host, the request's context reaches the receiver's constructor, not its event.
+                var created = (SPItemEventReceiver)Global.Create(receiver["Class"].InnerText, receiver["Assembly"].InnerText);
+                HttpContext current = HttpContext.Current;
+                HttpContext.Current = null;
+                try { call(created, properties); }
+                finally { HttpContext.Current = current; }
+            }
             if (properties.Cancel)
                 message.Text = HttpUtility.HtmlEncode(properties.ErrorMessage);
             return properties.Cancel;
@@ -176,7 +183,7 @@ namespace SharePointHost
         {
             var field = new SPFieldText(SPContext.Current.List.Fields, type.SelectedValue, name.Text);
             field.Add();
-            SPContext.Current.List.Fields.Get(field.InternalName).OnAdded(SPAddFieldOptions.Default);
+            SPContext.Current.Web.Lists[SPContext.Current.List.ID].Fields.Get(field.InternalName).OnAdded(SPAddFieldOptions.Default);
             Response.Redirect(Request.RawUrl);
         }
     }
@@ -220,7 +227,7 @@ namespace SharePointHost
             {
                 double scale = Math.Min(1, 160.0 / Math.Max(image.Width, image.Height));
                 using (var thumbnail = new Bitmap(image, Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale))))
-                    thumbnail.Save(Path.Combine(Path.GetDirectoryName(path), "_t", fileName.Replace('.', '_') + ".jpg"), ImageFormat.Jpeg);
+                    thumbnail.Save(Path.Combine(Path.GetDirectoryName(path), "_t", Path.GetFileNameWithoutExtension(fileName) + Path.GetExtension(fileName).Replace('.', '_') + ".jpg"), ImageFormat.Jpeg);
             }
             list.Change(l => SPList.NewItem(l).SetAttribute("File", fileName));
             XmlElement result = new XmlDocument().CreateElement("Upload", Lists.Namespace);

@@ -96,13 +96,11 @@ namespace Microsoft.SharePoint
         public bool EnableAttachments
         {
             get => El.GetAttribute("EnableAttachments") == "TRUE";
-            set
-            {
-                string text = value ? "TRUE" : "FALSE";
-                El.SetAttribute("EnableAttachments", text);
-                Change(list => list.SetAttribute("EnableAttachments", text));
-            }
+            // Changes this object only; Update saves it, as on the real host.
+            set => El.SetAttribute("EnableAttachments", value ? "TRUE" : "FALSE");
         }
+
+        public void Update() => Change(list => list.SetAttribute("EnableAttachments", El.GetAttribute("EnableAttachments")));
 
         public SPFieldCollection Fields => new SPFieldCollection(this);
         public string ParentWebUrl => "/";
@@ -197,6 +195,7 @@ namespace Microsoft.SharePoint
         // Writes this new field's element into the list's schema.
         internal void Add() => fields.List.Change(list => list["Fields"].AppendChild(list.OwnerDocument.ImportNode(el, true)));
 
+        public SPList ParentList => fields.List;
         public string InternalName => el.GetAttribute("Name");
         public string Title => el.GetAttribute("DisplayName");
 
@@ -233,10 +232,12 @@ namespace Microsoft.SharePoint
 
     public class SPListEventProperties { }
 
-    // The web, list and item of the current request: List={guid} and ID=n in its query.
+    // The web, list and item of the current request: List={guid} and ID=n in its query. One for each
+    // request, as on the real host, so that a change to its list holds for the rest of the request.
     public class SPContext
     {
-        public static SPContext Current => HttpContext.Current == null ? null : new SPContext(HttpContext.Current.Request);
+        public static SPContext Current => HttpContext.Current == null ? null :
+            (SPContext)(HttpContext.Current.Items[typeof(SPContext)] ?? (HttpContext.Current.Items[typeof(SPContext)] = new SPContext(HttpContext.Current.Request)));
 
         SPContext(HttpRequest request)
         {

@@ -247,12 +247,14 @@ namespace ImageEnhancer
                                        "/";
                         }
                         else
-                            thumbnailpath = "Go to List Settings - Enhanced Image Settings";
+                            throw new InvalidOperationException("Go to List Settings - Enhanced Image Settings");
                     }
                 }
             }
             catch (Exception)
             {
+                // A file that could not be stored leaves the value as it was.
+                hasfile = false;
             }
         }
     }

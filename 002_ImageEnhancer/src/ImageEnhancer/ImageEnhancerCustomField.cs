@@ -39,8 +39,8 @@ namespace ImageEnhancer
 
         public override string GetValidatedString(object value)
         {
-            // Stored values are upper-cased, so "abc" is saved as "ABC"; a null value throws here.
-            return value.ToString().ToUpper();
+            // Stored values are upper-cased, so "abc" is saved as "ABC"; a null value stays null.
+            return value == null ? null : value.ToString().ToUpper();
         }
 
         #region SPField life cycle
@@ -57,15 +57,17 @@ namespace ImageEnhancer
 
         public override void OnAdded(SPAddFieldOptions op)
         {
-            // Turns attachments off before base.OnAdded runs, on the list in the current context.
-            SPContext.Current.List.EnableAttachments = false;
+            // Turns attachments off and saves that before base.OnAdded runs, on the list the field was added to.
+            this.ParentList.EnableAttachments = false;
+            this.ParentList.Update();
 
             base.OnAdded(op);
         }
 
         public virtual void FieldAdded(SPListEventProperties properties)
         {
-            SPContext.Current.List.EnableAttachments = false;
+            this.ParentList.EnableAttachments = false;
+            this.ParentList.Update();
         }
 
         #endregion SPField life cycle        
