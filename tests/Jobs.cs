@@ -64,13 +64,13 @@ public class Jobs
         }
     }
 
-    // Associates Pictures and saves cat.png through the Products new form; returns the item's edit form.
-    string SaveCat()
+    // Associates the library and saves the file as cat.png through the Products new form; returns the first item's edit form.
+    string SaveCat(string library = "Pictures", byte[] file = null)
     {
-        SharepointInformation.ListChangeProperty(Url, Products, "ImageEnhancerCustomField", "CustomImageStorage", "Pictures");
+        SharepointInformation.ListChangeProperty(Url, Products, "ImageEnhancerCustomField", "CustomImageStorage", library);
         string url = "/_layouts/listform.aspx?List=" + Products;
         Get(url);
-        Assert.Equal(HttpStatusCode.Found, Post(url, ("Title", "Cat"), ("Product_x0020_Image$flUpload", Png()), ("save", "Save")).StatusCode);
+        Assert.Equal(HttpStatusCode.Found, Post(url, ("Title", "Cat"), ("Product_x0020_Image$flUpload", file ?? Png()), ("save", "Save")).StatusCode);
         return url + "&ID=1";
     }
 
@@ -151,13 +151,8 @@ public class Jobs
     [Fact]
     public void ImageThatCannotBeStoredLeavesNoValue()
     {
-        foreach (var (library, file) in new[] { ("Old Photos", Png()), ("Pictures", new byte[] { 1, 2, 3 }) })
-        {
-            SharepointInformation.ListChangeProperty(Url, Products, "ImageEnhancerCustomField", "CustomImageStorage", library);
-            string url = "/_layouts/listform.aspx?List=" + Products;
-            Get(url);
-            Post(url, ("Title", "Cat"), ("Product_x0020_Image$flUpload", file), ("save", "Save"));
-        }
+        SaveCat("Old Photos");
+        SaveCat("Pictures", new byte[] { 1, 2, 3 });
         Assert.Equal(new[] { "", "" }, List(Products).SelectNodes("Item/@Product_x0020_Image").Cast<XmlNode>().Select(a => a.Value));
     }
 

@@ -183,7 +183,7 @@ namespace SharePointHost
         {
             var field = new SPFieldText(SPContext.Current.List.Fields, type.SelectedValue, name.Text);
             field.Add();
-            SPContext.Current.Web.Lists[SPContext.Current.List.ID].Fields.Get(field.InternalName).OnAdded(SPAddFieldOptions.Default);
+            SPContext.Current.List.Fields.Get(field.InternalName).OnAdded(SPAddFieldOptions.Default);
             Response.Redirect(Request.RawUrl);
         }
     }

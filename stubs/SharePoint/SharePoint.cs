@@ -192,8 +192,12 @@ namespace Microsoft.SharePoint
             el.SetAttribute("DisplayName", displayName);
         }
 
-        // Writes this new field's element into the list's schema.
-        internal void Add() => fields.List.Change(list => list["Fields"].AppendChild(list.OwnerDocument.ImportNode(el, true)));
+        // Writes this new field's element into the list's schema, in the store and in this list object.
+        internal void Add()
+        {
+            fields.List.Change(list => list["Fields"].AppendChild(list.OwnerDocument.ImportNode(el, true)));
+            fields.List.El["Fields"].AppendChild(el);
+        }
 
         public SPList ParentList => fields.List;
         public string InternalName => el.GetAttribute("Name");
