@@ -104,7 +104,7 @@ namespace HandleAddItemsWarning
             using (SPSite site = new SPSite(properties.WebUrl))
             {
 
-                using (SPWeb taxWeb = site.OpenWeb())
+                using (SPWeb web = site.OpenWeb())
             {
 
             }

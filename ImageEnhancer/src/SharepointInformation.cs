@@ -74,20 +74,20 @@ public class SharepointInformation
                 // Braces are stripped so that both "{guid}" and bare GUID text parse.
                 guidname = CurrentListId.Replace('{', ' ').Trim();
                 guidname = guidname.Replace('}', ' ').Trim();
-                Guid baguidname = new Guid(guidname);
-                SPList list = web.Lists[baguidname];
+                Guid listId = new Guid(guidname);
+                SPList list = web.Lists[listId];
                 try
                 {
-                    foreach (SPField lj in list.Fields)
+                    foreach (SPField field in list.Fields)
                     {
-                        if (lj.GetType().Name.Equals(CustomFieldName))
+                        if (field.GetType().Name.Equals(CustomFieldName))
                         {
                             XmlDocument doc = new XmlDocument();
-                            doc.LoadXml(lj.SchemaXml);
+                            doc.LoadXml(field.SchemaXml);
                             if (doc.FirstChild.Attributes.GetNamedItem(AttributeName) != null)
                             {
                                 doc.FirstChild.Attributes[AttributeName].Value = PictureLibrarytoAim;
-                                lj.SchemaXml = doc.InnerXml.ToString();
+                                field.SchemaXml = doc.InnerXml.ToString();
                             }
                             else
                             {
@@ -95,7 +95,7 @@ public class SharepointInformation
                                 XmlAttribute attr = doc.CreateAttribute(AttributeName);
                                 attr.InnerText = PictureLibrarytoAim;
                                 doc.FirstChild.Attributes.Append(attr);
-                                lj.SchemaXml = doc.InnerXml.ToString();
+                                field.SchemaXml = doc.InnerXml.ToString();
                             }
 
                         }
@@ -119,9 +119,9 @@ public class SharepointInformation
 
             using (SPSite site = new SPSite(siteurl))
             {
-                using (SPWeb myPage = site.OpenWeb())
+                using (SPWeb web = site.OpenWeb())
                 {
-                    SPList list = myPage.Lists[listname];
+                    SPList list = web.Lists[listname];
 
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(list.Fields.SchemaXml);
@@ -130,14 +130,14 @@ public class SharepointInformation
                     XmlNode docs1 = doc.Clone();
 
                     XmlNodeList nodes = RunXPathQuery(docs1, "//Fields/Field[@Type='ImageEnhancerCustomField']");
-                    foreach (XmlNode xml in nodes)
+                    foreach (XmlNode field in nodes)
                     {
                         values["NODES"] = bool.TrueString;
-                        if (xml.OuterXml.Contains("CustomImageStorage") && xml.OuterXml.Contains("Name"))
+                        if (field.OuterXml.Contains("CustomImageStorage") && field.OuterXml.Contains("Name"))
                         {
                             // The key is the decoded internal name, so " " replaces "_x0020_",
                             // which lets callers look it up by title.
-                            values[EncodeEscapeChars(xml.Attributes["Name"].Value.ToString())] = xml.Attributes[Attribute].Value;
+                            values[DecodeEscapeChars(field.Attributes["Name"].Value.ToString())] = field.Attributes[Attribute].Value;
                             values["0"] = bool.TrueString;
 
                         }
@@ -157,7 +157,7 @@ public class SharepointInformation
     /// becomes "A B_x0026_C". An underscore within six characters of the end throws, and the input
     /// is then returned unchanged.
     /// </summary>
-    public static string EncodeEscapeChars(string escaped)
+    public static string DecodeEscapeChars(string escaped)
     {
         try
         {
@@ -200,7 +200,7 @@ public class SharepointInformation
     /// Same as the string overload, except the list is looked up by id and field names are returned
     /// without decoding.
     /// </summary>
-    public static NameValueCollection QueryCustType(string siteurl, Guid listname, string Attribute)
+    public static NameValueCollection QueryCustType(string siteurl, Guid listId, string Attribute)
     {
         NameValueCollection values = new NameValueCollection();
         values["0"] = bool.FalseString;
@@ -209,9 +209,9 @@ public class SharepointInformation
 
             using (SPSite site = new SPSite(siteurl))
             {
-                using (SPWeb myPage = site.OpenWeb())
+                using (SPWeb web = site.OpenWeb())
                 {
-                    SPList list = myPage.Lists[listname];
+                    SPList list = web.Lists[listId];
 
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(list.Fields.SchemaXml);
@@ -220,12 +220,12 @@ public class SharepointInformation
                     XmlNode docs1 = doc.Clone();
 
                     XmlNodeList nodes = RunXPathQuery(docs1, "//Fields/Field[@Type='ImageEnhancerCustomField']");
-                    foreach (XmlNode xml in nodes)
+                    foreach (XmlNode field in nodes)
                     {
                         values["NODES"] = bool.TrueString;
-                        if (xml.OuterXml.Contains("CustomImageStorage") && xml.OuterXml.Contains("Name"))
+                        if (field.OuterXml.Contains("CustomImageStorage") && field.OuterXml.Contains("Name"))
                         {
-                            values[xml.Attributes["Name"].Value] = xml.Attributes[Attribute].Value;
+                            values[field.Attributes["Name"].Value] = field.Attributes[Attribute].Value;
                             values["0"] = bool.TrueString;
 
                         }

@@ -219,7 +219,7 @@ namespace ImageEnhancer
                     }
                     if (hasfile)
                     {
-                        bool settitle = false;
+                        bool hasLibrary = false;
                         if (names.HasKeys())
                         {
                             for (int i = 0; i < names.Count; i++)
@@ -228,13 +228,13 @@ namespace ImageEnhancer
                                 // be matched against the field's display title.
                                 if (names.GetKey(i).Equals(Field.Title))
                                 {
-                                    settitle = true;
+                                    hasLibrary = true;
                                     break;
                                 }
 
                             }
                         }
-                        if (settitle)
+                        if (hasLibrary)
                         {
                             thumbnailpath = SharepointInformation.UploadImage(SPContext.Current.Web.Url.ToString(),
                                 fullSizeImgStream,
