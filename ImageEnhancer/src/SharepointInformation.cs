@@ -70,9 +70,8 @@ public class SharepointInformation
             using (SPWeb web = site.OpenWeb())
             {
 
-                string guidname = CurrentListId;
                 // Braces are stripped so that both "{guid}" and bare GUID text parse.
-                guidname = CurrentListId.Replace('{', ' ').Trim();
+                string guidname = CurrentListId.Replace('{', ' ').Trim();
                 guidname = guidname.Replace('}', ' ').Trim();
                 Guid listId = new Guid(guidname);
                 SPList list = web.Lists[listId];
@@ -87,7 +86,7 @@ public class SharepointInformation
                             if (doc.FirstChild.Attributes.GetNamedItem(AttributeName) != null)
                             {
                                 doc.FirstChild.Attributes[AttributeName].Value = PictureLibrarytoAim;
-                                field.SchemaXml = doc.InnerXml.ToString();
+                                field.SchemaXml = doc.InnerXml;
                             }
                             else
                             {
@@ -95,7 +94,7 @@ public class SharepointInformation
                                 XmlAttribute attr = doc.CreateAttribute(AttributeName);
                                 attr.InnerText = PictureLibrarytoAim;
                                 doc.FirstChild.Attributes.Append(attr);
-                                field.SchemaXml = doc.InnerXml.ToString();
+                                field.SchemaXml = doc.InnerXml;
                             }
 
                         }
@@ -126,10 +125,7 @@ public class SharepointInformation
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(list.Fields.SchemaXml);
 
-                    // ...then perform operations on the document
-                    XmlNode docs1 = doc.Clone();
-
-                    XmlNodeList nodes = RunXPathQuery(docs1, "//Fields/Field[@Type='ImageEnhancerCustomField']");
+                    XmlNodeList nodes = RunXPathQuery(doc, "//Fields/Field[@Type='ImageEnhancerCustomField']");
                     foreach (XmlNode field in nodes)
                     {
                         values["NODES"] = bool.TrueString;
@@ -137,7 +133,7 @@ public class SharepointInformation
                         {
                             // The key is the decoded internal name, so " " replaces "_x0020_",
                             // which lets callers look it up by title.
-                            values[DecodeEscapeChars(field.Attributes["Name"].Value.ToString())] = field.Attributes[Attribute].Value;
+                            values[DecodeEscapeChars(field.Attributes["Name"].Value)] = field.Attributes[Attribute].Value;
                             values["0"] = bool.TrueString;
 
                         }
@@ -216,10 +212,7 @@ public class SharepointInformation
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(list.Fields.SchemaXml);
 
-                    // ...then perform operations on the document
-                    XmlNode docs1 = doc.Clone();
-
-                    XmlNodeList nodes = RunXPathQuery(docs1, "//Fields/Field[@Type='ImageEnhancerCustomField']");
+                    XmlNodeList nodes = RunXPathQuery(doc, "//Fields/Field[@Type='ImageEnhancerCustomField']");
                     foreach (XmlNode field in nodes)
                     {
                         values["NODES"] = bool.TrueString;
@@ -262,16 +255,12 @@ public class SharepointInformation
                 // Pass the web services the default user credentials.
                 imagingService.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
-                // Create the response element.
-                System.Xml.XmlDocument XmlDoc = new System.Xml.XmlDocument();
-                System.Xml.XmlNode YResult = XmlDoc.CreateNode(System.Xml.XmlNodeType.Element, "Result", "");
-
                 // Send the image to the webservice for upload
                 try
                 {
                     // Upload errors reach the caller. The last item in the library is taken to be
                     // the new upload.
-                    YResult = imagingService.Upload(picturelibrary, folder, content, filename, true);
+                    imagingService.Upload(picturelibrary, folder, content, filename, true);
                 }
                 catch (Exception ex)
                 {

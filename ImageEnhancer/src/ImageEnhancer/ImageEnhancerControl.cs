@@ -196,7 +196,7 @@ namespace ImageEnhancer
                     flUpload.ToolTip = Field.Title + " Image";
                     // Key "0" is "False" unless some image field on this list has a storage
                     // attribute. Other keys map field names to their picture library.
-                    NameValueCollection names = SharepointInformation.QueryCustType(SPContext.Current.Web.Url.ToString(), SPEncode.UrlDecodeAsUrl(SPContext.Current.List.ToString()), "CustomImageStorage");
+                    NameValueCollection names = SharepointInformation.QueryCustType(SPContext.Current.Web.Url, SPEncode.UrlDecodeAsUrl(SPContext.Current.List.ToString()), "CustomImageStorage");
                     if (names[0].Equals(bool.FalseString))
                     {
                         flUpload.Enabled = false;
@@ -236,13 +236,13 @@ namespace ImageEnhancer
                         }
                         if (hasLibrary)
                         {
-                            thumbnailpath = SharepointInformation.UploadImage(SPContext.Current.Web.Url.ToString(),
+                            thumbnailpath = SharepointInformation.UploadImage(SPContext.Current.Web.Url,
                                 fullSizeImgStream,
                                 names[Field.Title],
                                 "",
                                 filename,
                                 SPContext.Current.Web);
-                            httppath = SPContext.Current.Web.Lists[names[Field.Title]].ParentWebUrl.ToString().TrimEnd('/') + "/" +
+                            httppath = SPContext.Current.Web.Lists[names[Field.Title]].ParentWebUrl.TrimEnd('/') + "/" +
                                        SPContext.Current.Web.Lists[names[Field.Title]].RootFolder.Url +
                                        "/";
                         }
